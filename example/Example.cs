@@ -27,7 +27,7 @@ namespace Example
             Show("VTMCls", vt.VTMCls(0));
             Show("VTMShowFormatText", vt.VTMShowFormatText("姓名=张三,工号=007", 1, 0, 0, 1));
             Show("VTMPrintText", vt.VTMPrintText(1, 3, 12, 255, "欢迎光临"));
-            Show("VTMDrawText", vt.VTMDrawText(40, 40, "您好", "DejaVu Sans", 16, unchecked((int)0xFF000000), 1));
+            Show("VTMDrawText", vt.VTMDrawText(40, 40, "Welcome", "DejaVu Sans", 16, unchecked((int)0xFF000000), 1));
             Show("VTMDrawLine", vt.VTMDrawLine(1, unchecked((int)0xFF0000FF), 40, 100, 760, 100));
             CYREVORect region = new CYREVORect { Left = 40, Top = 120, Right = 240, Bottom = 320 };
             Show("VTMShowPicture", vt.VTMShowPicture(0, 0, picture, ref region));
