@@ -17,7 +17,7 @@ namespace VtmService
         private readonly object sync = new object();
         private string askedEmpId; // empid of the last /askcomment, null before any
         private int? key; // the customer's key, null while waiting
-        public string LastCommand; // path and decoded parameters of the last request
+        public string LastCommand; // path of the last request, and its decoded parameters below
         public NameValueCollection LastParameters;
 
         public void Start()
