@@ -43,13 +43,10 @@ namespace MeldaVia.Tests
             return service.LastParameters[name];
         }
 
-        private Color PixelOfSentImage(int x, int y)
+        private Bitmap SentImage()
         {
             Assert.Equal("/setvalue", service.LastCommand);
-            using (var sent = new Bitmap(Received("img")))
-            {
-                return sent.GetPixel(x, y);
-            }
+            return new Bitmap(Received("img"));
         }
 
         [Fact]
@@ -93,10 +90,10 @@ namespace MeldaVia.Tests
         {
             Assert.Equal(0, vt.VTMDrawLine(1, Color.Blue.ToArgb(), 0, 300, 799, 300));
             Assert.Equal(0, vt.VTMDrawText(100, 100, "█████", "DejaVu Sans", 20, Color.Red.ToArgb(), 1));
-            Assert.Equal(Color.FromArgb(245, 245, 245).ToArgb(), PixelOfSentImage(400, 300).ToArgb());
             int red = 0;
-            using (var sent = new Bitmap(Received("img")))
+            using (var sent = SentImage())
             {
+                Assert.Equal(Color.FromArgb(245, 245, 245).ToArgb(), sent.GetPixel(400, 300).ToArgb());
                 for (int x = 100; x < 300; x++)
                 {
                     red += sent.GetPixel(x, 120).ToArgb() == Color.Red.ToArgb() ? 1 : 0;
@@ -118,12 +115,18 @@ namespace MeldaVia.Tests
                 green.Save(file);
             }
             Assert.Equal(0, vt.VTMDrawLine(1, Color.Blue.ToArgb(), 0, 10, 799, 10));
-            Assert.Equal(Color.Blue.ToArgb(), PixelOfSentImage(400, 10).ToArgb());
+            using (var sent = SentImage())
+            {
+                Assert.Equal(Color.Blue.ToArgb(), sent.GetPixel(400, 10).ToArgb());
+            }
             var region = new CYREVORect { Left = 200, Top = 100, Right = 400, Bottom = 300 };
             Assert.Equal(0, vt.VTMShowPicture(0, 0, file, ref region));
-            Assert.Equal(Color.Lime.ToArgb(), PixelOfSentImage(300, 200).ToArgb());
-            Assert.Equal(Color.Blue.ToArgb(), PixelOfSentImage(400, 10).ToArgb());
-            Assert.Equal(Color.FromArgb(245, 245, 245).ToArgb(), PixelOfSentImage(500, 200).ToArgb());
+            using (var sent = SentImage())
+            {
+                Assert.Equal(Color.Lime.ToArgb(), sent.GetPixel(300, 200).ToArgb());
+                Assert.Equal(Color.Blue.ToArgb(), sent.GetPixel(400, 10).ToArgb());
+                Assert.Equal(Color.FromArgb(245, 245, 245).ToArgb(), sent.GetPixel(500, 200).ToArgb());
+            }
         }
 
         [Fact]
