@@ -47,6 +47,7 @@ namespace Example
             }
             Show("VTMGetComment", comment);
             Show("VTMReset", vt.VTMReset());
+            vt.Dispose();
         }
     }
 }

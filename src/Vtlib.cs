@@ -10,7 +10,7 @@ using System.Drawing;
 
 namespace MeldaVia
 {
-    public class Vtlib
+    public class Vtlib : IDisposable
     {
         // Vtlib class
 
@@ -41,6 +41,11 @@ namespace MeldaVia
             bmp.Dispose();
         }
 
+        public void Dispose()
+        {
+            Class_Terminate();
+        }
+
         private int SendRequest(string url, ref string msg)
         {
             int rtn;
@@ -49,9 +54,9 @@ namespace MeldaVia
             req.Timeout = 15000;
             req.Method = "GET";
             msg = "";
+            System.Net.HttpWebResponse res = null;
             try
             {
-                System.Net.HttpWebResponse res;
                 res = (System.Net.HttpWebResponse)req.GetResponse();
                 System.IO.StreamReader sr = new System.IO.StreamReader(res.GetResponseStream(), System.Text.Encoding.UTF8);
                 string str = sr.ReadToEnd().ToLower();
@@ -85,6 +90,10 @@ namespace MeldaVia
             {
                 rtn = 1;
                 msg = ex.Message;
+                if (res != null)
+                {
+                    res.Close();
+                }
             }
 
             return rtn;
@@ -240,6 +249,8 @@ namespace MeldaVia
                 }
             }
             g.Dispose();
+            ft.Dispose();
+            brsh.Dispose();
             return str;
         }
 
@@ -343,7 +354,9 @@ namespace MeldaVia
             Graphics graphics = Graphics.FromImage(bmp);
             // Width is not applied; the pen is always one pixel wide, and Color is a full ARGB
             // value.
-            graphics.DrawLine(new Pen(System.Drawing.Color.FromArgb(Color)), X1, Y1, X2, Y2);
+            Pen pen = new Pen(System.Drawing.Color.FromArgb(Color));
+            graphics.DrawLine(pen, X1, Y1, X2, Y2);
+            pen.Dispose();
             string str = TmpPath + "\\dummy.bmp";
             try
             {
