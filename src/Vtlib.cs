@@ -111,9 +111,8 @@ namespace MeldaVia
 
         public int VTMShowFormatText(string text, int boldStyle, int alignStyle, int colorStyle, int hasGrid)
         {
-            int result;
-            string text2 = "";
-            string text3 = "";
+            string lines = "";
+            string fonts = "";
             string strRegex = "([^,=]*)=([^,=]*)";
             int i = 1;
             checked
@@ -123,82 +122,81 @@ namespace MeldaVia
                 // pairs sends the style alone.
                 foreach (Match match in Regex.Matches(text, strRegex))
                 {
-                    string value = match.Groups[1].Value;
-                    string value2 = match.Groups[2].Value;
+                    string key = match.Groups[1].Value;
+                    string value = match.Groups[2].Value;
                     // Keys and values are URL-encoded in code page 936 so the service receives GBK
                     // bytes; Encoding.GetEncoding throws if that code page is not available.
-                    text2 = text2 + string.Format("line{0}={1}&xline{0}={2}", i, HttpUtility.UrlEncode(value, Encoding.GetEncoding(936)), HttpUtility.UrlEncode(value2, Encoding.GetEncoding(936))) + "&";
-                    text3 += string.Format("font{0}=,*1,&", i);
+                    lines = lines + string.Format("line{0}={1}&xline{0}={2}", i, HttpUtility.UrlEncode(key, Encoding.GetEncoding(936)), HttpUtility.UrlEncode(value, Encoding.GetEncoding(936))) + "&";
+                    fonts += string.Format("font{0}=,*1,&", i);
                     i++;
                 }
                 // colorStyle is read as 0x00BBGGRR, low byte first, and written out as RRGGBB;
                 // e.g. 0x0000FF (255) becomes "ff0000".
-                byte value3 = (byte)((long)colorStyle % 256L);
-                byte b = (byte)((long)(colorStyle >> 8) % 256L);
-                byte b2 = (byte)((long)(colorStyle >> 16) % 256L);
-                string text4 = string.Format("color:{0:x2}{1:x2}{2:x2};", value3, b, b2);
+                byte red = (byte)(colorStyle % 256);
+                byte green = (byte)((colorStyle >> 8) % 256);
+                byte blue = (byte)((colorStyle >> 16) % 256);
+                string style = string.Format("color:{0:x2}{1:x2}{2:x2};", red, green, blue);
                 if (hasGrid != 0)
                 {
-                    text4 += "hasGrid:true;";
+                    style += "hasGrid:true;";
                 }
                 else
                 {
-                    text4 += "hasGrid:false;";
+                    style += "hasGrid:false;";
                 }
                 // Bit 0 of boldStyle sets the key weight and bit 1 sets the value weight.
                 if ((boldStyle & 1) != 0)
                 {
-                    text4 += "keyWeight:bold;";
+                    style += "keyWeight:bold;";
                 }
                 else
                 {
-                    text4 += "keyWeight:regular;";
+                    style += "keyWeight:regular;";
                 }
                 if ((boldStyle & 2) != 0)
                 {
-                    text4 += "valueWeight:bold;";
+                    style += "valueWeight:bold;";
                 }
                 else
                 {
-                    text4 += "valueWeight:regular;";
+                    style += "valueWeight:regular;";
                 }
                 // alignStyle bits: 1 = top, 2 = left, 4 = right-aligned keys, 8 = right-aligned
                 // values; a clear bit picks the centre or left default.
                 if ((alignStyle & 1) != 0)
                 {
-                    text4 += "vAlign:top;";
+                    style += "vAlign:top;";
                 }
                 else
                 {
-                    text4 += "vAlign:center;";
+                    style += "vAlign:center;";
                 }
                 if ((alignStyle & 2) != 0)
                 {
-                    text4 += "hAlign:left;";
+                    style += "hAlign:left;";
                 }
                 else
                 {
-                    text4 += "hAlign:center;";
+                    style += "hAlign:center;";
                 }
                 if ((alignStyle & 4) != 0)
                 {
-                    text4 += "keyAlign:right;";
+                    style += "keyAlign:right;";
                 }
                 else
                 {
-                    text4 += "keyAlign:left;";
+                    style += "keyAlign:left;";
                 }
                 if ((alignStyle & 8) != 0)
                 {
-                    text4 += "valueAlign:right";
+                    style += "valueAlign:right";
                 }
                 else
                 {
-                    text4 += "valueAlign:left;";
+                    style += "valueAlign:left;";
                 }
-                string text5 = "http://localhost:5018/setvalue?style=" + text4 + "&" + text2 + text3 + "jsoncallback=?";
-                result = SendRequest(text5, ref ErrMessage);
-                return result;
+                string url = "http://localhost:5018/setvalue?style=" + style + "&" + lines + fonts + "jsoncallback=?";
+                return SendRequest(url, ref ErrMessage);
             }
         }
 
