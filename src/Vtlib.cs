@@ -101,12 +101,8 @@ namespace MeldaVia
 
         public int VTMCls(int Color)
         {
-            int rtn;
-
             string url = "http://localhost:5018/setvalue?clearall=true&jsoncallback=?";
-
-            rtn = SendRequest(url, ref ErrMessage);
-            return rtn;
+            return SendRequest(url, ref ErrMessage);
         }
 
         public int VTMShowFormatText(string text, int boldStyle, int alignStyle, int colorStyle, int hasGrid)
@@ -276,8 +272,7 @@ namespace MeldaVia
 
         public int VTMPrintText(byte Col, byte Row, byte Size, int Color, string text)
         {
-            int res;
-            string cmd = "hAlign:left;vAlign:top;";
+            string style = "hAlign:left;vAlign:top;";
             // Each column is two spaces wide, so Col 1 means no indent; Col 0 gives a negative
             // length and Space throws.
             string spc = Microsoft.VisualBasic.Strings.Space((Col - 1) * 2);
@@ -287,14 +282,13 @@ namespace MeldaVia
             byte TextColorR = checked((byte)(Color % 256));
             byte TextColorG = checked((byte)((Color >> 8) % 256));
             byte TextColorB = checked((byte)((Color >> 16) % 256));
-            string str2 = ",*" + Size + ",,";
-            str2 = str2 + TextColorR.ToString("x2") + TextColorG.ToString("x2") + TextColorB.ToString("x2");
+            string font = ",*" + Size + ",,";
+            font = font + TextColorR.ToString("x2") + TextColorG.ToString("x2") + TextColorB.ToString("x2");
             // An empty xlineN together with lineN fills row Row with the text alone; Size is sent
             // as *Size in the font entry.
-            string str = $"setvalue?xline{Row}=&line{Row}={RealText}&font{Row}={str2}&style={cmd}";
-            string url = $"http://localhost:5018/{str}&jsoncallback=?";
-            res = SendRequest(url, ref ErrMessage);
-            return res;
+            string query = $"setvalue?xline{Row}=&line{Row}={RealText}&font{Row}={font}&style={style}";
+            string url = $"http://localhost:5018/{query}&jsoncallback=?";
+            return SendRequest(url, ref ErrMessage);
         }
 
         /// <summary>
@@ -393,8 +387,7 @@ namespace MeldaVia
 
         public int VTMReset()
         {
-            int result = VTMCls(0);
-            return result;
+            return VTMCls(0);
         }
 
         public int CYREVOSoundOut(string cmd)
