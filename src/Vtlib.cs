@@ -84,7 +84,7 @@ namespace MeldaVia
                     char[] delimiters = new char[] { '}', ')', ' ' };
                     msg = msg.TrimEnd(delimiters);
                     msg = msg.Replace("\"", "");
-                };
+                }
             }
             catch (Exception ex)
             {
@@ -214,11 +214,11 @@ namespace MeldaVia
             }
             // The font size is doubled and given in pixels, so ftSize 12 draws 24-pixel text;
             // checked throws on overflow.
-            Font ft = new Font(ftName, (float)checked(ftSize * 2), fs, GraphicsUnit.Pixel);
+            Font ft = new Font(ftName, checked(ftSize * 2), fs, GraphicsUnit.Pixel);
             // ftColor is taken as a full ARGB value, so a plain 0xRRGGBB with alpha 0 draws fully
             // transparent text.
             SolidBrush brsh = new SolidBrush(Color.FromArgb(ftColor));
-            g.DrawString(text, ft, brsh, (float)X, (float)Y);
+            g.DrawString(text, ft, brsh, X, Y);
             str = TmpPath + "\\dummy.bmp";
             try
             {
@@ -226,20 +226,17 @@ namespace MeldaVia
                 // open, dummy1.bmp is tried next.
                 bmp.Save(str);
             }
-            catch (System.Exception ex2)
+            catch (Exception)
             {
-                checked
+                str = TmpPath + "\\dummy1.bmp";
+                try
                 {
-                    str = TmpPath + "\\dummy1.bmp";
-                    try
-                    {
-                        bmp.Save(str);
-                    }
-                    catch (Exception ex)
-                    {
-                        ErrMessage = ex.Message;
-                        str = 1.ToString();
-                    }
+                    bmp.Save(str);
+                }
+                catch (Exception ex)
+                {
+                    ErrMessage = ex.Message;
+                    str = "1";
                 }
             }
             g.Dispose();
@@ -308,20 +305,17 @@ namespace MeldaVia
             {
                 bmp.Save(str);
             }
-            catch (System.Exception ex2)
+            catch (Exception)
             {
-                checked
+                str = TmpPath + "\\dummy1.bmp";
+                try
                 {
-                    str = TmpPath + "\\dummy1.bmp";
-                    try
-                    {
-                        bmp.Save(str);
-                    }
-                    catch (Exception ex)
-                    {
-                        ErrMessage = ex.Message;
-                        str = 1.ToString();
-                    }
+                    bmp.Save(str);
+                }
+                catch (Exception ex)
+                {
+                    ErrMessage = ex.Message;
+                    str = "1";
                 }
             }
             graphics.Dispose();
@@ -354,20 +348,17 @@ namespace MeldaVia
             {
                 bmp.Save(str);
             }
-            catch (System.Exception ex2)
+            catch (Exception)
             {
-                checked
+                str = TmpPath + "\\dummy1.bmp";
+                try
                 {
-                    str = TmpPath + "\\dummy1.bmp";
-                    try
-                    {
-                        bmp.Save(str);
-                    }
-                    catch (Exception ex)
-                    {
-                        ErrMessage = ex.Message;
-                        str = 1.ToString();
-                    }
+                    bmp.Save(str);
+                }
+                catch (Exception ex)
+                {
+                    ErrMessage = ex.Message;
+                    str = "1";
                 }
             }
             graphics.Dispose();
