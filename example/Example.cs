@@ -5,7 +5,7 @@ using MeldaVia;
 
 namespace Example
 {
-    // Calls each job of Vtlib once against the terminal's service (or its stand-in) at localhost:5018.
+    // Calls each public method of Vtlib once against the terminal's service (or its stand-in) at localhost:5018.
     public class Example
     {
         private static Vtlib vt = new Vtlib();
